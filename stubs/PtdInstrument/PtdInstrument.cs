@@ -247,10 +247,13 @@ namespace PtdInstrument
         _memories[memory].Clear();
         Console.WriteLine("Erased " + MemoryFileNames[memory]);
         }
-      uint address = BitConverter.ToUInt32(report, 2);
-      for (int i = 0; i < report[6] && report[0] == 3; i++)
+      else
         {
-        _memories[memory][address + (uint)i] = report[7 + i];
+        uint address = BitConverter.ToUInt32(report, 2);
+        for (int i = 0; i < report[6]; i++)
+          {
+          _memories[memory][address + (uint)i] = report[7 + i];
+          }
         }
       save(memory);
       return 0;
