@@ -11,6 +11,7 @@ namespace SwUpdateApp.Tests
   using System.Collections.Generic;
   using System.Diagnostics;
   using System.IO;
+  using System.Linq;
   using System.Reflection;
   using System.Windows.Forms;
   using Microsoft.Win32;
@@ -27,13 +28,17 @@ namespace SwUpdateApp.Tests
 
     // ---------------------------------------------------------------------------
 
-    private MainForm startInstrumentAndProgram(string arguments)
+    private MainForm startInstrumentAndProgram(string arguments, bool stopped = false)
       {
       Directory.CreateDirectory(_memoryFolder);
       string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "PtdInstrument", "PtdInstrument.exe");
       _instrument = Process.Start(new ProcessStartInfo("mono", exe + " --memory " + _memoryFolder + " " + arguments)
         { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
       _instrument.StandardOutput.ReadLine(); // ready
+      if (stopped)
+        {
+        signal("STOP");
+        }
       return new MainForm();
       }
 
@@ -41,9 +46,18 @@ namespace SwUpdateApp.Tests
       {
       if (_instrument != null)
         {
+        if (_instrument.HasExited == false)
+          {
+          signal("CONT");
+          }
         _instrument.StandardInput.Close();
         _instrument.WaitForExit();
         }
+      }
+
+    private void signal(string name)
+      {
+      Process.Start("kill", "-" + name + " " + _instrument.Id).WaitForExit();
       }
 
     private static object member(object form, string name)
@@ -98,6 +112,40 @@ namespace SwUpdateApp.Tests
       Assert.Contains(AppDomain.CurrentDomain.GetAssemblies(),
         assembly => assembly.GetName().Name == "usbGenericHidCommunications" && assembly.Location == "");
       ((System.IO.Ports.SerialPort)member(form, "_ptdDeviceSerialPort")).Close();
+      }
+
+    // ---------------------------------------------------------------------------
+
+    [Theory]
+    [InlineData(false)] // answers the first command late, so each command reads the answer before its own
+    [InlineData(true)]  // answers the first command late, then no more
+    public void ScanReportsAnInstrumentThatDoesNotAnswerInTime(bool silentAfterFirstAnswer)
+      {
+      List<string> messages = new List<string>();
+      Timer closer = new Timer { Interval = 100 };
+      closer.Tick += (sender, e) =>
+        {
+        foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
+          {
+          if (box is MainForm == false)
+            {
+            messages.Add(box.Text);
+            signal("CONT");
+            System.Threading.Thread.Sleep(300);
+            if (silentAfterFirstAnswer)
+              {
+              signal("STOP");
+              }
+            box.Close();
+            }
+          }
+        };
+      closer.Start();
+      MainForm form = startInstrumentAndProgram("", stopped: true);
+      closer.Dispose();
+
+      Assert.Equal("Communication Error", messages[0]);
+      Assert.False(((Button)member(form, "buttonUpdateInstrument")).Enabled);
       }
 
     // ---------------------------------------------------------------------------

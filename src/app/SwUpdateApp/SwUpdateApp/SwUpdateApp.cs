@@ -208,10 +208,10 @@ namespace SwUpdateApp
           }
 
         _detectedSwVerString = getSwVersionString(_ptdDeviceSerialPort);
-        if (string.IsNullOrEmpty(_detectedSerialNumberString) == false)
+        if (string.IsNullOrEmpty(_detectedSwVerString) == false)
           {
           _detectedSwVerString = _detectedSwVerString.Substring(_detectedSwVerString.IndexOf('=') + 1);
-          _detectedModelString = _detectedModelString.Trim();
+          _detectedModelString = _detectedModelString?.Trim();
           textBoxSwVer.Text = _detectedSwVerString;
           }
 
@@ -546,7 +546,7 @@ namespace SwUpdateApp
         instrumentComPort.Write(command);
         response = instrumentComPort.ReadTo(":");
         }
-      catch (IOException e)
+      catch (Exception e) when (e is IOException || e is TimeoutException)
         {
         StringBuilder sb = new StringBuilder();
         sb.AppendLine("Unable to communicate with instrument.");
