@@ -80,7 +80,7 @@ namespace SwUpdateApp.Tests
     private static bool download(MainForm form, string resourceName)
       {
       return ((UsbBootloader)member(form, "_deviceBootloader")).DownloadHexFile(
-        resourceName, UsbBootloader.FenvavexMemory.PIC_FLASH, new ProgressBar(), new TextBox());
+        resourceName, UsbBootloader.FlashMemory.PIC_FLASH, new ProgressBar(), new TextBox());
       }
 
     private static List<KeyValuePair<uint, byte[]>> readHex(string text)

@@ -504,12 +504,12 @@ namespace SwUpdateApp
         textBoxStatus.Text = String.Format("Bootloader version = {0}.\n", bootloaderVersion);
         // download new microcontroller firmware
         softwareUpdateSuccessful = 
-          _deviceBootloader.DownloadHexFile(SYSTEM_FIRMWARE_FILE_NAME, UsbBootloader.FenvavexMemory.PIC_FLASH, progressBar, textBoxStatus);
+          _deviceBootloader.DownloadHexFile(SYSTEM_FIRMWARE_FILE_NAME, UsbBootloader.FlashMemory.PIC_FLASH, progressBar, textBoxStatus);
         
         if (softwareUpdateSuccessful)
           {
           softwareUpdateSuccessful =
-            _deviceBootloader.DownloadHexFile(DSP_FIRMWARE_FILE_NAME, UsbBootloader.FenvavexMemory.DSP_FLASH, progressBar, textBoxStatus);
+            _deviceBootloader.DownloadHexFile(DSP_FIRMWARE_FILE_NAME, UsbBootloader.FlashMemory.DSP_FLASH, progressBar, textBoxStatus);
           }
         }
 

@@ -23,7 +23,7 @@ namespace SwUpdateApp
     /// <summary>
     /// The instrument's flash memories.
     /// </summary>
-    public enum FenvavexMemory
+    public enum FlashMemory
       {
       PIC_FLASH = 1,
       DSP_FLASH = 2,
@@ -104,7 +104,7 @@ namespace SwUpdateApp
     /// into it.  False for a missing or malformed image or a device that
     /// does not answer.
     /// </summary>
-    public bool DownloadHexFile(string resourceName, FenvavexMemory memory, ProgressBar progressBar, TextBox statusBox)
+    public bool DownloadHexFile(string resourceName, FlashMemory memory, ProgressBar progressBar, TextBox statusBox)
       {
       List<KeyValuePair<uint, byte[]>> records = null;
       using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
