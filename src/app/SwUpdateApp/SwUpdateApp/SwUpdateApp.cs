@@ -590,7 +590,7 @@ namespace SwUpdateApp
         textBoxStatus.Update();
 
         Thread.Sleep(1000);
-        _deviceBootloader.SendCommand(UsbBootloader.UsbBootloaderCommand.ERASE_FLASH, 1, 100);
+        _deviceBootloader.SendCommand(UsbBootloader.UsbBootloaderCommand.ERASE_FLASH, UsbBootloader.FlashMemory.PIC_FLASH, 100);
         }
       }
     } // MainForm class

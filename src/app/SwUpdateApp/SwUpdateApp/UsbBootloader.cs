@@ -92,9 +92,9 @@ namespace SwUpdateApp
     /// Sends a command for a memory and waits up to timeout milliseconds for
     /// the device to report it done.
     /// </summary>
-    public bool SendCommand(UsbBootloaderCommand command, int memory, int timeout)
+    public bool SendCommand(UsbBootloaderCommand command, FlashMemory memory, int timeout)
       {
-      return transfer(newReport(command, memory), timeout) != null;
+      return transfer(newReport(command, (int)memory), timeout) != null;
       }
 
     //---------------------------------------------------------------------------
@@ -122,7 +122,7 @@ namespace SwUpdateApp
 
       statusBox.AppendText("Erasing " + memory + ".\n");
       statusBox.Update();
-      if (SendCommand(UsbBootloaderCommand.ERASE_FLASH, (int)memory, ERASE_TIMEOUT) == false)
+      if (SendCommand(UsbBootloaderCommand.ERASE_FLASH, memory, ERASE_TIMEOUT) == false)
         {
         statusBox.AppendText("Erase failed.\n");
         return false;
