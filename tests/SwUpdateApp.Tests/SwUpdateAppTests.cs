@@ -19,8 +19,8 @@ namespace SwUpdateApp.Tests
 
   public class SwUpdateAppTests : IDisposable
     {
-    private const string SystemImage = "SwUpdateApp.SystemFirmwareImages.FenvavexSystemFirmware_v1_30.hex";
-    private const string DspImage = "SwUpdateApp.SystemFirmwareImages.FenvavexDspFirmware_v1_30.ldr";
+    private const string SystemImage = "SwUpdateApp.SystemFirmwareImages.SystemFirmware_v1_30.hex";
+    private const string DspImage = "SwUpdateApp.SystemFirmwareImages.DspFirmware_v1_30.ldr";
     private const string ErasedMemory = ":00000001FF\n";
 
     private readonly string _memoryFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

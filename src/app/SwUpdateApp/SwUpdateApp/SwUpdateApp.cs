@@ -123,7 +123,7 @@ namespace SwUpdateApp
       // setup the firmware file names to reflect the release version
       StringBuilder sb = new StringBuilder();
       sb.Append(DCC_1448_FIRMWARE_IMAGE_PATH);
-      sb.Append(@"FenvavexSystemFirmware_");
+      sb.Append(@"SystemFirmware_");
       sb.Append(RELEASE_VERSION);
       sb.Append(".hex");
 
@@ -131,7 +131,7 @@ namespace SwUpdateApp
 
       sb.Clear();
       sb.Append(DCC_1448_FIRMWARE_IMAGE_PATH);
-      sb.Append(@"FenvavexDspFirmware_");
+      sb.Append(@"DspFirmware_");
       sb.Append(RELEASE_VERSION);
       sb.Append(".ldr");
       DSP_FIRMWARE_FILE_NAME = sb.ToString();
