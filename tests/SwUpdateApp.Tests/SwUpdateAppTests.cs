@@ -1,6 +1,7 @@
 //
-//  Tests of SwUpdateApp's jobs, each run against the instrument stand-in
-//  (stubs/PtdInstrument), with the pty shim preloaded and an X display.
+//  Tests of SwUpdateApp's scan, update and session-end handling, run
+//  against the instrument stand-in (stubs/PtdInstrument), with the pty shim
+//  preloaded and an X display.
 //
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
